@@ -63,7 +63,7 @@ internal class LicenseState
 internal static class License
 {
     // Serveur. Cle publique RSA : seule la cle privee du serveur peut fabriquer un acces.
-    private static string Server = "https://silencecut-licences.example";
+    private static string Server = Environment.GetEnvironmentVariable("SILENCECUT_SERVER") ?? "https://silencecut-licences.example";
     private static string PublicN = "qBpx_qLUhf_j5L-6pHxZTKfR26_gcmncUz9EtVijYMj_n_Ub25-l4eQi0E-mGg7pzWcZGBlhs1DYHXPGsYtfEGQuTrsrLfWY0ZnmUiNVVtqu9cS_i1Zasv9TDJZMIRVj5pI2XeM-1wCbGrVLBb2aR5r3dxFOxdQD2-b5FMVcUWpuRD3Q8IBPJvrjiDks7f0Pusp68y9foycf2jtFzrTLzokQFWY79WotA5CrfCqm9uNO6mdyUnAKHc5rBlAzYbP89-62ZGeIFyLhlbjADXFT9ruzEMJOx1cwr6cB-hA-bcIWgDkTURTpiMs4NCaXxKYDdLaLthEL4KzM742jJqtGUQ";
     private static string PublicE = "AQAB";
     private static string Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SilenceCut-Licence");

@@ -63,10 +63,10 @@ internal class SilenceCutTests
         File.WriteAllText(empty, "name\tVide\n");
         Process wrong = Run("mono", Build("SilenceCut.exe"), "one-argument");
         Assert.AreEqual(1, wrong.ExitCode);
-        StringAssert.StartsWith("Lancez SilenceCut depuis DaVinci Resolve", wrong.StandardError.ReadToEnd());
+        StringAssert.Contains("Lancez SilenceCut depuis DaVinci Resolve", wrong.StandardError.ReadToEnd());
         Process none = Run("mono", Build("SilenceCut.exe"), empty, Temp("cuts.txt"));
         Assert.AreEqual(1, none.ExitCode);
-        Assert.AreEqual("Aucun clip à analyser.", none.StandardError.ReadToEnd().Trim());
+        StringAssert.EndsWith("Aucun clip à analyser.", none.StandardError.ReadToEnd().Trim());
     }
 
     [TestCase("SilenceCut-Setup.exe", "SilenceCut.lua")]

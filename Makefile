@@ -1,5 +1,5 @@
 MCS = mcs -nologo -r:System.Windows.Forms.dll -r:System.Drawing.dll -r:System.Web.Extensions.dll
-APP = $(wildcard 002_part/src/*.cs)
+APP = $(wildcard src/SilenceCut/*.cs)
 
 all: build/SilenceCut.exe build/SilenceCut-Setup.exe build/SilenceProCut-Setup.exe
 
@@ -9,15 +9,15 @@ build/SilenceCut.exe: $(APP)
 
 # Ressources des installateurs, compressees en gzip.
 build/SilenceCut.exe.gz: build/SilenceCut.exe
-build/SilenceCut.lua.gz: 002_part/src/SilenceCut.lua
+build/SilenceCut.lua.gz: src/SilenceCut/SilenceCut.lua
 build/%.gz:
 	mkdir -p build
 	gzip -9 -n -c $^ > $@
 
-build/SilenceCut-Setup.exe: 003_installer/src/installer/Setup.cs build/SilenceCut.exe.gz build/SilenceCut.lua.gz
+build/SilenceCut-Setup.exe: src/SilenceCut-Setup/Setup.cs build/SilenceCut.exe.gz build/SilenceCut.lua.gz
 	$(MCS) -target:winexe -out:$@ $< -resource:build/SilenceCut.exe.gz,SilenceCut.exe -resource:build/SilenceCut.lua.gz,SilenceCut.lua
 
-build/SilenceProCut-Setup.exe: 001_part/src/setup.cs build/SilenceCut.exe.gz build/SilenceCut.lua.gz
+build/SilenceProCut-Setup.exe: src/SilenceProCut-Setup/setup.cs build/SilenceCut.exe.gz build/SilenceCut.lua.gz
 	$(MCS) -target:winexe -out:$@ $< -resource:build/SilenceCut.exe.gz,SilenceCut.exe -resource:build/SilenceCut.lua.gz,SilenceProCut.lua
 
 build/SilenceCutTests.dll: $(APP) $(wildcard tests/*.cs)

@@ -76,7 +76,7 @@ internal class SilenceCutTests
         string dir = Temp(setup + "-extract");
         Assert.AreEqual(0, Run("mono", Build(setup), "/extract", dir).ExitCode);
         Assert.AreEqual(File.ReadAllBytes(Build("SilenceCut.exe")), File.ReadAllBytes(Path.Combine(dir, "app", "SilenceCut.exe")));
-        Assert.AreEqual(File.ReadAllBytes(Path.Combine(Root, "002_part", "src", "SilenceCut.lua")), File.ReadAllBytes(Path.Combine(dir, "menu", script)));
+        Assert.AreEqual(File.ReadAllBytes(Path.Combine(Root, "src", "SilenceCut", "SilenceCut.lua")), File.ReadAllBytes(Path.Combine(dir, "menu", script)));
     }
 
     [Test]

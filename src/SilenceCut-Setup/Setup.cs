@@ -31,15 +31,15 @@ internal static class Setup
 
             if (File.Exists(entry) || Directory.Exists(app))
             {
-                DialogResult r = Ask(
+                DialogResult answer = Ask(
                     "SilenceCut est déjà installé.\n\n" +
                     "Oui : réinstaller / mettre à jour\nNon : désinstaller\nAnnuler : ne rien faire",
                     MessageBoxButtons.YesNoCancel);
 
-                if (r == DialogResult.Cancel)
+                if (answer == DialogResult.Cancel)
                     return 0;
 
-                if (r == DialogResult.No)
+                if (answer == DialogResult.No)
                 {
                     if (File.Exists(entry)) File.Delete(entry);
                     if (Directory.Exists(app)) Directory.Delete(app, true);
